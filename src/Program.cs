@@ -332,6 +332,10 @@ namespace Melnoro.BToE.Connector
                 AVModality modality = kvp.Value.Conversation.Modalities[ModalityTypes.AudioVideo] as AVModality;
                 modality.ModalityStateChanged -= Modality_StateChanged;
                 modality.StreamStateChanged -= Modality_StreamStateChanged;
+                container.Conversation.PropertyChanged -= Conversation_PropertyChanged;
+                container.Conversation.StateChanged -= Conversation_StateChanged;
+                container.Conversation.ParticipantAdded -= Conversation_ParticipantAdded;
+                container.Conversation.ParticipantRemoved -= Conversation_ParticipantRemoved;
 
                 TimeSpan span = DateTime.Now.Subtract(container.ConversationCreated);
                 IPC.Log("Conversation {0} lasted {1} seconds", conversationId, span);
@@ -381,18 +385,7 @@ namespace Melnoro.BToE.Connector
             {
                 if (e.NewState == ClientState.SignedIn)
                 {
-                    // Only logs a change of signed-in user. The URI is always overwritten so later
-                    // Register and LC status messages carry the current user.
-                    if (user_uri != client.Uri && !string.IsNullOrEmpty(user_uri))
-                    {
-                        IPC.Log("User changed from {0} to {1}", user_uri, client.Uri);
-                    }
-                    user_uri = client.Uri;
-
-                    BTOELyncStatus(LCStatus.SignedIn);
-                    BTOERegister();
-
-                    SubscribeToConversations();
+                    Client_SignedIn();
                 }
                 else if (e.NewState == ClientState.SigningOut)
                 {
@@ -411,6 +404,22 @@ namespace Melnoro.BToE.Connector
             {
                 IPC.LogException(ex);
             }
+        }
+
+        static void Client_SignedIn()
+        {
+            // Only logs a change of signed-in user. The URI is always overwritten so later
+            // Register and LC status messages carry the current user.
+            if (user_uri != client.Uri && !string.IsNullOrEmpty(user_uri))
+            {
+                IPC.Log("User changed from {0} to {1}", user_uri, client.Uri);
+            }
+            user_uri = client.Uri;
+
+            BTOELyncStatus(LCStatus.SignedIn);
+            BTOERegister();
+
+            SubscribeToConversations();
         }
 
         static void BTOERegister()
