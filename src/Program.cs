@@ -89,7 +89,7 @@ namespace Melnoro.BToE.Connector
             if (string.IsNullOrEmpty(audioDeviceId))
                 return;
 
-            bool isActive = _eventData.NewActiveAudioDevice.Id == audioDeviceId;
+            bool isActive = _eventData.NewActiveAudioDevice.Id.IndexOf(audioDeviceId, StringComparison.InvariantCultureIgnoreCase) >= 0;
             if (audioDeviceActive == isActive)
                 return;
 
