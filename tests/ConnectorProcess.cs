@@ -67,6 +67,7 @@ namespace Melnoro.BToE.Connector.Tests
                 connector.Type(line);
             connector.Type("signin sip:alice@example.test");
             connector.Expect("Register");
+            connector.ExpectPrinted("client SignedIn");
             return connector;
         }
 
