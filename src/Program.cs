@@ -1040,8 +1040,7 @@ namespace Melnoro.BToE.Connector
         /// <summary>
         /// When the service reports a call completed elsewhere, a matching call is left alone. Only
         /// when nothing matches is OnDisconnected posted, with the service's call_id, so the
-        /// service clears its record. Any incoming call counts as found, whether or not the inviter
-        /// matches.
+        /// service clears its record.
         /// </summary>
         static void IPC_OnMessage_CompletedElsewhere(IPC.Message msg)
         {
@@ -1071,9 +1070,6 @@ namespace Melnoro.BToE.Connector
                             found = true;
                             break;
                         }
-
-                        found = true;
-                        break;
                     }
                 }
             }
