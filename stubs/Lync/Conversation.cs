@@ -31,6 +31,7 @@ namespace Microsoft.Lync.Model.Conversation
         public Conversation Conversation { get; }
     }
 
+    /// <summary>Raised only when a conversation ends.</summary>
     public class ConversationStateChangedEventArgs : EventArgs
     {
         public ConversationState OldState => ConversationState.Active;
