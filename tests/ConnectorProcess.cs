@@ -74,7 +74,10 @@ namespace Melnoro.BToE.Connector.Tests
         /// <summary>What the last Expect passed over on its way to the message it found.</summary>
         public List<Dictionary<string, string>> Skipped { get; private set; } = new List<Dictionary<string, string>>();
 
-        string Log => "\n--- connector's log:\n" + log;
+        string Log
+        {
+            get { lock (log) return "\n--- connector's log:\n" + log; }
+        }
 
         /// <summary>A line from the service.</summary>
         public void Send(string line)
@@ -97,8 +100,8 @@ namespace Melnoro.BToE.Connector.Tests
             Skipped = new List<Dictionary<string, string>>();
             while (true)
             {
-                Assert.True(received.TryTake(out Dictionary<string, string> msg, Timeout),
-                    $"no {operation} {string.Join(" ", fields)}; passed over:\n{string.Join("\n", Skipped.Select(Describe))}{Log}");
+                if (!received.TryTake(out Dictionary<string, string> msg, Timeout))
+                    Assert.Fail($"no {operation} {string.Join(" ", fields)}; passed over:\n{string.Join("\n", Skipped.Select(Describe))}{Log}");
                 if (msg.GetValueOrDefault("operation") == operation && fields.All(f => msg.Contains(Field(f))))
                     return msg;
                 Skipped.Add(msg);
@@ -122,7 +125,8 @@ namespace Melnoro.BToE.Connector.Tests
             List<string> passed = new List<string>();
             while (true)
             {
-                Assert.True(printed.TryTake(out string line, Timeout), $"not printed: {text}; printed:\n{string.Join("\n", passed)}{Log}");
+                if (!printed.TryTake(out string line, Timeout))
+                    Assert.Fail($"not printed: {text}; printed:\n{string.Join("\n", passed)}{Log}");
                 if (line.StartsWith(text))
                     return;
                 passed.Add(line);
