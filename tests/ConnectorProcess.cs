@@ -21,6 +21,8 @@ namespace Melnoro.BToE.Connector.Tests
     sealed class ConnectorProcess : IDisposable
     {
         public const string Settings = "APP operation=Settings enabled=1 id=btoe lc_outgoing=1";
+        public const string Desk = "device btoe Desk Phone";
+        public const string Speakers = "device spk Speakers";
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         static readonly string ProgramPath = typeof(ConnectorProcess).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "Connector").Value;

@@ -14,7 +14,7 @@ namespace Melnoro.BToE.Connector.Tests
             connector.Send(ConnectorProcess.Settings);
             connector.Expect("LC", "status=0");
 
-            connector.Type("device btoe Desk Phone");
+            connector.Type(ConnectorProcess.Desk);
             connector.Type("signin sip:alice@example.test");
             connector.Expect("LC", "status=1");
             connector.Expect("LC", "status=3");

@@ -6,45 +6,42 @@ namespace Melnoro.BToE.Connector.Tests
     /// <summary>Jobs 4, 5, 6 and 15: what happens in the Lync client reaches the service.</summary>
     public class ReportTests
     {
-        const string Desk = "device btoe Desk Phone";
-        const string Speakers = "device spk Speakers";
-
         [Fact]
         public void SwitchingToAndFromTheDeskPhoneIsReported()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Speakers);
-            connector.Type(Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Speakers);
+            connector.Type(ConnectorProcess.Desk);
             connector.Expect("OnAudioDeviceChanged", "is_active=1");
-            connector.Type(Speakers);
+            connector.Type(ConnectorProcess.Speakers);
             connector.Expect("OnAudioDeviceChanged", "is_active=0");
         }
 
         [Fact]
         public void TheDeskPhoneIsFoundByPartOfItsIdWhenPickedByHand()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=BTOE lc_outgoing=1", Speakers);
-            connector.Type(Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=BTOE lc_outgoing=1", ConnectorProcess.Speakers);
+            connector.Type(ConnectorProcess.Desk);
             connector.Expect("OnAudioDeviceChanged", "is_active=1");
         }
 
         [Fact]
         public void SwitchingToTheDeskPhoneReplaysLiveCallsAndAwayDropsThem()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Speakers);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Speakers);
             connector.Type("incoming sip:bob@example.test");
             connector.Type("connect c1");
             connector.Type("incoming sip:carol@example.test");
             connector.Type("call sip:dave@example.test");
             connector.ExpectPrinted("c3 Connecting");
 
-            connector.Type(Desk);
+            connector.Type(ConnectorProcess.Desk);
             connector.Expect("OnAudioDeviceChanged", "is_active=1");
             connector.Expect("OnConnecting", "conversationId=c1", "uri=sip:bob@example.test");
             connector.Expect("OnConnected", "conversationId=c1");
             connector.Expect("OnNotified", "conversationId=c2", "uri=sip:carol@example.test");
             connector.Expect("OnConnecting", "conversationId=c3", "uri=sip:dave@example.test");
 
-            connector.Type(Speakers);
+            connector.Type(ConnectorProcess.Speakers);
             connector.Expect("OnAudioDeviceChanged", "is_active=0");
             connector.Expect("OnDisconnected", "conversationId=c1");
             connector.Expect("OnDisconnected", "conversationId=c2");
@@ -54,7 +51,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void AnIncomingCallIsReportedThroughItsStates()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Desk);
             connector.Type("incoming sip:bob@example.test Bob Smith");
             connector.Expect("OnNotified", "conversationId=c1", "uri=sip:bob@example.test", "displayName=Bob Smith");
             connector.Type("connect c1");
@@ -68,7 +65,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void ARingingCallIsNotReportedWhileTheDeskPhoneIsNotActive()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Speakers);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Speakers);
             connector.Type("incoming sip:bob@example.test");
             connector.ExpectPrinted("c1 Notified");
             Assert.DoesNotContain(connector.Settle(), m => m["operation"] == "OnNotified");
@@ -77,7 +74,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void AnOutgoingCallIsReportedAtTheDialWithLcOutgoing1()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Desk);
             connector.Type("call sip:bob@example.test");
             connector.Expect("OnConnecting", "conversationId=c1", "uri=sip:bob@example.test");
             connector.Type("connect c1");
@@ -87,7 +84,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void AnOutgoingCallIsReportedAtTheAnswerWithLcOutgoing0()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=btoe lc_outgoing=0", Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=btoe lc_outgoing=0", ConnectorProcess.Desk);
             connector.Type("call sip:bob@example.test");
             connector.ExpectPrinted("c1 Connecting");
             Assert.DoesNotContain(connector.Settle(), m => m["operation"] == "OnConnecting");
@@ -100,7 +97,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void AnOutgoingCallIsNotReportedWithLcOutgoing2()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=btoe lc_outgoing=2", Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn("APP operation=Settings enabled=1 id=btoe lc_outgoing=2", ConnectorProcess.Desk);
             connector.Type("call sip:bob@example.test");
             connector.Type("connect c1");
             connector.ExpectPrinted("c1 Connected");
@@ -110,7 +107,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void AReplacedPartyIsReportedAsAContactChange()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Desk);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Desk);
             connector.Type("incoming sip:bob@example.test Bob Smith");
             connector.Type("connect c1");
             connector.Expect("OnConnected", "conversationId=c1");

@@ -6,12 +6,9 @@ namespace Melnoro.BToE.Connector.Tests
     /// <summary>Jobs 7 to 14: the phone's requests act on the Lync client's calls.</summary>
     public class RequestTests
     {
-        const string Desk = "device btoe Desk Phone";
-        const string Speakers = "device spk Speakers";
-
         static ConnectorProcess WithDeskPhone()
         {
-            return ConnectorProcess.SignedIn(ConnectorProcess.Settings, Speakers, Desk);
+            return ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Speakers, ConnectorProcess.Desk);
         }
 
         /// <summary>c1, a call from Bob, connected.</summary>
@@ -27,7 +24,7 @@ namespace Melnoro.BToE.Connector.Tests
         [Fact]
         public void CallPlacesALyncCallOnTheDeskPhone()
         {
-            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, Desk, Speakers);
+            using ConnectorProcess connector = ConnectorProcess.SignedIn(ConnectorProcess.Settings, ConnectorProcess.Desk, ConnectorProcess.Speakers);
             connector.Send("BTOE event=Call param=sip:bob@example.test call_id=7");
             connector.Expect("OnConnecting", "conversationId=c1", "uri=sip:bob@example.test", "call_id=7");
             connector.ExpectPrinted("device btoe");
@@ -168,7 +165,7 @@ namespace Melnoro.BToE.Connector.Tests
         public void DropIsIgnoredWhileTheDeskPhoneIsNotActive()
         {
             using ConnectorProcess connector = WithConnectedCall();
-            connector.Type(Speakers);
+            connector.Type(ConnectorProcess.Speakers);
             connector.Expect("OnAudioDeviceChanged", "is_active=0");
             connector.Expect("OnDisconnected", "conversationId=c1");
             connector.Send("BTOE event=Drop conversationId=c1 param=");
