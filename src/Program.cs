@@ -1029,7 +1029,14 @@ namespace Melnoro.BToE.Connector
                         ar =>
                         {
                             // callback
-                            modality.EndDisconnect(ar);
+                            try
+                            {
+                                modality.EndDisconnect(ar);
+                            }
+                            catch (Microsoft.Lync.Model.OperationException ex)
+                            {
+                                IPC.LogException(ex, "Operation exception on disconnect");
+                            }
                         },
                         null
                     );
