@@ -135,7 +135,7 @@ namespace Melnoro.BToE.Connector
         /// until the last one ends. A counter of zero, or no saved device, means nothing was
         /// switched here.
         /// </summary>
-        static void SelectAduioDevicePrev()
+        static void SelectAudioDevicePrev()
         {
             if (string.IsNullOrEmpty(audioDeviceId))
                 return;
@@ -211,7 +211,7 @@ namespace Melnoro.BToE.Connector
                             lock (audioDeviceSync)
                             {
                                 // The previous device is saved before the switch. Its reference is
-                                // what SelectAduioDevicePrev assigns back.
+                                // what SelectAudioDevicePrev assigns back.
                                 audioDevicePrev = deviceManager.ActiveAudioDevice;
                                 audioDeviceCounter++;
                             }
@@ -1862,7 +1862,7 @@ namespace Melnoro.BToE.Connector
                 {
                     c.disconnectedSent = true;
                     if (c.callFromPhone)
-                        SelectAduioDevicePrev();
+                        SelectAudioDevicePrev();
                 }
             }
 
