@@ -1500,7 +1500,6 @@ namespace Melnoro.BToE.Connector
         {
             foreach (KeyValuePair<string, ConversationContainer> kvp in ActiveConversations)
             {
-                string conversationId = kvp.Key;
                 AVModality modality = kvp.Value.Conversation.Modalities[ModalityTypes.AudioVideo] as AVModality;
 
                 if (modality != null && modality.State != ModalityState.Disconnected)
