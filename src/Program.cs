@@ -1094,7 +1094,7 @@ namespace Melnoro.BToE.Connector
         /// </summary>
         static string GenerateConversationId()
         {
-            string conversationId = string.Empty;
+            string conversationId;
             byte[] rb = new byte[16];
             do
             {
