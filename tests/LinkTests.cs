@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Melnoro.BToE.Connector.Tests
 {
-    /// <summary>Jobs 1 to 3: linking up with the client and the service, signing out and in, closing.</summary>
+    /// <summary>Linking up with the client and the service, signing out and in, closing.</summary>
     public class LinkTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Melnoro.BToE.Connector.Tests
 {
-    /// <summary>Jobs 4, 5, 6 and 15: what happens in the Lync client reaches the service.</summary>
+    /// <summary>What happens in the Lync client reaches the service.</summary>
     public class ReportTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Melnoro.BToE.Connector.Tests
 {
-    /// <summary>Jobs 7 to 14: the phone's requests act on the Lync client's calls.</summary>
+    /// <summary>The phone's requests act on the Lync client's calls.</summary>
     public class RequestTests
     {
         static ConnectorProcess WithDeskPhone()
