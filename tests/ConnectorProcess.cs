@@ -137,7 +137,7 @@ namespace Melnoro.BToE.Connector.Tests
 
         public int WaitForExit()
         {
-            Assert.True(process.WaitForExit((int)Timeout.TotalMilliseconds), "the connector did not end" + Log);
+            Assert.True(process.WaitForExit(Timeout), "the connector did not end" + Log);
             return process.ExitCode;
         }
 
