@@ -70,6 +70,7 @@ namespace Melnoro.BToE.Connector.Tests
             connector.Type("signin sip:alice@example.test");
             connector.Expect("Register");
             connector.ExpectPrinted("client SignedIn");
+            connector.ExpectLogged("Conversations count");
             return connector;
         }
 
@@ -132,6 +133,26 @@ namespace Melnoro.BToE.Connector.Tests
                 if (line.StartsWith(text))
                     return;
                 passed.Add(line);
+            }
+        }
+
+        /// <summary>
+        /// Waits for the connector to log the text. Register is posted before the connector follows the client's
+        /// conversations, so a call typed before it logs their count could go unnoticed.
+        /// </summary>
+        void ExpectLogged(string text)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (true)
+            {
+                lock (log)
+                {
+                    if (log.ToString().Contains(text))
+                        return;
+                }
+                if (watch.Elapsed > Timeout)
+                    Assert.Fail("not logged: " + text + Log);
+                Thread.Sleep(50);
             }
         }
 
